@@ -3,9 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
-using Microsoft.ConfigurationManagement.AdminConsole.Queries;
 using Microsoft.ConfigurationManagement.ManagementProvider;
-using Microsoft.ConfigurationManagement.ManagementProvider.Queries;
 
 namespace MiniWebService
 {

@@ -1,8 +1,6 @@
 using log4net;
 using System;
-using Microsoft.ConfigurationManagement.AdminConsole.Queries;
 using Microsoft.ConfigurationManagement.ManagementProvider;
-using Microsoft.ConfigurationManagement.ManagementProvider.Queries;
 using Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine;
 
 
