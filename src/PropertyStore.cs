@@ -4,9 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
-using Microsoft.ConfigurationManagement.AdminConsole.Queries;
 using Microsoft.ConfigurationManagement.ManagementProvider;
-using Microsoft.ConfigurationManagement.ManagementProvider.Queries;
 
 namespace MiniWebService
 {
@@ -117,7 +115,7 @@ namespace MiniWebService
             newNode.Attributes.Append(valueAttribute);
 
             XmlAttribute dateAttribute = xmlDoc.CreateAttribute("date");
-            dateAttribute.Value = sp.date.ToString();
+            dateAttribute.Value = sp.date.ToString("o");
             newNode.Attributes.Append(dateAttribute);
 
             if (xmlDoc.SelectSingleNode("/partition/variables") == null) //no variables list available!
