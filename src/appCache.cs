@@ -45,11 +45,20 @@ namespace MiniWebService
             return xmlDoc;
         }
 
+        private static String toXPathLiteral(String value)
+        {
+            if (!value.Contains("'"))
+            {
+                return "'" + value + "'";
+            }
+            return "concat('" + value.Replace("'", "', \"'\", '") + "')";
+        }
+
         private static Object Lock = new Object();
  
         public bool IsAppInCache(String ApplicationName, int CIVersion)
         {
-            if (doc.SelectSingleNode("//app[@ApplicationName='" + ApplicationName + "' and @CIVersion='" + CIVersion + "']") != null)
+            if (doc.SelectSingleNode("//app[@ApplicationName=" + toXPathLiteral(ApplicationName) + " and @CIVersion='" + CIVersion + "']") != null)
             {
                 return true;
             }
@@ -58,7 +67,7 @@ namespace MiniWebService
 
         public bool AppAllowedInTS(String ApplicationName, int CIVersion)
         {
-            XmlNode node = doc.SelectSingleNode("//app[@ApplicationName='" + ApplicationName + "' and @CIVersion='" + CIVersion + "']");
+            XmlNode node = doc.SelectSingleNode("//app[@ApplicationName=" + toXPathLiteral(ApplicationName) + " and @CIVersion='" + CIVersion + "']");
             bool AllowedInTS = false;
             try
             {

@@ -13,6 +13,7 @@ namespace MiniWebService.Tests
         private const string Site = @"<site>
   <SMS_R_System ResourceID='16777220' Name='PC01' Obsolete='0' Decommissioned='0' />
   <SMS_R_System ResourceID='16777221' Name='PC02' Obsolete='1' Decommissioned='0' />
+  <SMS_R_System ResourceID='16777222' Name='PC03' Obsolete='0' Decommissioned='0' />
   <SMS_MachineSettings ResourceID='16777220'><MachineVariables Name='A' Value='1' /><MachineVariables Name='B' Value='2' /></SMS_MachineSettings>
   <SMS_MachineSettings ResourceID='16777221'><MachineVariables Name='C' Value='3' /></SMS_MachineSettings>
   <SMS_R_User UniqueUserName='CONTOSO\alice'><UserGroupName>CONTOSO\Sales</UserGroupName></SMS_R_User>
@@ -22,18 +23,21 @@ namespace MiniWebService.Tests
   <SMS_FullCollectionMembership CollectionID='C1' ResourceID='16777220' />
   <SMS_FullCollectionMembership CollectionID='C2' SMSID='CONTOSO\alice' />
   <SMS_FullCollectionMembership CollectionID='C3' SMSID='CONTOSO\Sales' />
+  <SMS_FullCollectionMembership CollectionID='C4' ResourceID='16777222' />
   <SMS_ApplicationAssignment TargetCollectionID='C1' ApplicationName='Office' AssignedCI_UniqueID='S/A_1/2' OfferTypeID='0' DesiredConfigType='1' />
   <SMS_ApplicationAssignment TargetCollectionID='C1' ApplicationName='Viewer' AssignedCI_UniqueID='S/A_2/1' OfferTypeID='2' DesiredConfigType='1' />
   <SMS_ApplicationAssignment TargetCollectionID='C1' ApplicationName='Legacy' AssignedCI_UniqueID='S/A_3/1' OfferTypeID='0' DesiredConfigType='1' />
   <SMS_ApplicationAssignment TargetCollectionID='C1' ApplicationName='Twin' AssignedCI_UniqueID='S/A_4/1' OfferTypeID='0' DesiredConfigType='1' />
   <SMS_ApplicationAssignment TargetCollectionID='C2' ApplicationName='Notepad' AssignedCI_UniqueID='S/A_5/1' OfferTypeID='2' DesiredConfigType='1' />
   <SMS_ApplicationAssignment TargetCollectionID='C3' ApplicationName='CRM' AssignedCI_UniqueID='S/A_6/1' OfferTypeID='0' DesiredConfigType='1' />
+  <SMS_ApplicationAssignment TargetCollectionID='C4' ApplicationName=""Bob's Tool"" AssignedCI_UniqueID='S/A_7/1' OfferTypeID='0' DesiredConfigType='1' />
   <SMS_ApplicationLatest LocalizedDisplayName='Office'><SDMPackageXML>&lt;AutoInstall&gt;true&lt;/AutoInstall&gt;</SDMPackageXML></SMS_ApplicationLatest>
   <SMS_ApplicationLatest LocalizedDisplayName='Viewer'><SDMPackageXML>&lt;AutoInstall&gt;true&lt;/AutoInstall&gt;</SDMPackageXML></SMS_ApplicationLatest>
   <SMS_ApplicationLatest LocalizedDisplayName='Legacy'><SDMPackageXML>&lt;AutoInstall&gt;false&lt;/AutoInstall&gt;</SDMPackageXML></SMS_ApplicationLatest>
   <SMS_ApplicationLatest LocalizedDisplayName='Twin'><SDMPackageXML>&lt;AutoInstall&gt;true&lt;/AutoInstall&gt;</SDMPackageXML></SMS_ApplicationLatest>
   <SMS_ApplicationLatest LocalizedDisplayName='Twin'><SDMPackageXML>&lt;AutoInstall&gt;true&lt;/AutoInstall&gt;</SDMPackageXML></SMS_ApplicationLatest>
   <SMS_ApplicationLatest LocalizedDisplayName='Notepad'><SDMPackageXML>&lt;AutoInstall&gt;true&lt;/AutoInstall&gt;</SDMPackageXML></SMS_ApplicationLatest>
+  <SMS_ApplicationLatest LocalizedDisplayName=""Bob's Tool""><SDMPackageXML>&lt;AutoInstall&gt;true&lt;/AutoInstall&gt;</SDMPackageXML></SMS_ApplicationLatest>
   <SMS_ApplicationLatest LocalizedDisplayName='CRM'><SDMPackageXML>&lt;AutoInstall&gt;true&lt;/AutoInstall&gt;</SDMPackageXML></SMS_ApplicationLatest>
 </site>";
 
@@ -106,6 +110,13 @@ namespace MiniWebService.Tests
 
             File.WriteAllText(siteFile, Site.Replace("&lt;AutoInstall&gt;true", "&lt;AutoInstall&gt;false"));
             Assert.Equal("[\"Office\"]", client.GetAppsDeployedToDevice("PC01", true, false));
+        }
+
+        [Fact]
+        public void AppNameWithAnApostropheIsLookedUpAndThenAnsweredFromTheCache()
+        {
+            Assert.Equal("[\"Bob\\u0027s Tool\"]", client.GetAppsDeployedToDevice("PC03", true, true));
+            Assert.Equal("[\"Bob\\u0027s Tool\"]", client.GetAppsDeployedToDevice("PC03", true, true));
         }
 
         [Fact]
