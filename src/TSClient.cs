@@ -48,6 +48,7 @@ namespace MiniWebService
 
         public string GetAppsDeployedToDevice(string DeviceName, bool required, bool available)
         {
+            WqlConnectionManager connection = null;
             try
             {
                 if (DeviceName == null || (!required && !available))
@@ -57,7 +58,7 @@ namespace MiniWebService
                 }
                 log.Debug("GetAppsDeployedToDevice for " + DeviceName + " with Required=" + required + " and Available=" + available);
                 String offerTypeFilter = DynamicAppInstall.EvaluateOfferTypeFilter(required, available);
-                WqlConnectionManager connection = Connect();
+                connection = Connect();
                 List<String> applications = DynamicAppInstall.GetAppNamesListForDevice(DeviceName, offerTypeFilter, connection);
                 connection.Dispose();
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
@@ -68,12 +69,17 @@ namespace MiniWebService
             catch (Exception e)
             {
                 log.Error("GetAppsDeployedToDevice failed", e);
+                if (connection != null)
+                {
+                    connection.Dispose();
+                }
                 return null;
             }
         }
 
         public string GetAppsDeployedToUser(string userName, bool required, bool available)
         {
+            WqlConnectionManager connection = null;
             try
             {
                 if (userName == null || (!required && !available))
@@ -84,7 +90,7 @@ namespace MiniWebService
                 log.Debug("GetAppsDeployedToUser for " + userName + " with Required=" + required + " and Available=" + available);
                 String offerTypeFilter = DynamicAppInstall.EvaluateOfferTypeFilter(required, available);
                 userName = userName.Replace("\"", "");
-                WqlConnectionManager connection = Connect();
+                connection = Connect();
                 List<String> applications = DynamicAppInstall.GetAppNamesListForUser(userName, offerTypeFilter, connection);
                 connection.Dispose();
 
@@ -96,11 +102,16 @@ namespace MiniWebService
             catch (Exception e)
             {
                 log.Error("GetAppsDeployedToUser failed", e);
+                if (connection != null)
+                {
+                    connection.Dispose();
+                }
                 return null;
             }
         }
         public string GetAppsDeployedToDeviceAndUser(string DeviceName, bool required, bool available)
         {
+            WqlConnectionManager connection = null;
             try
             {
                 if (DeviceName == null || (!required && !available))
@@ -110,7 +121,7 @@ namespace MiniWebService
                 }
                 log.Debug("GetAppsDeployedToDeviceAndUser for " + DeviceName+ " with Required="+required+" and Available="+available);
                 String offerTypeFilter = DynamicAppInstall.EvaluateOfferTypeFilter(required, available);
-                WqlConnectionManager connection = Connect();
+                connection = Connect();
                 List<String> applications = new List<String>();
 
                 //First search for apps deployed to the users
@@ -144,6 +155,10 @@ namespace MiniWebService
             catch (Exception e)
             {
                 log.Error("GetAppsDeployedToDeviceAndUser failed", e);
+                if (connection != null)
+                {
+                    connection.Dispose();
+                }
                 return null;
             }
         }
@@ -154,9 +169,10 @@ namespace MiniWebService
             if (DeviceName != null)
             {
                 String returnString = null;
+                WqlConnectionManager connection = null;
                 try
                 {
-                    WqlConnectionManager connection = Connect();
+                    connection = Connect();
                     List<String> primaryUsers = DynamicAppInstall.GetPrimaryUsersList(DeviceName, connection);
                     connection.Dispose();
 
@@ -167,6 +183,10 @@ namespace MiniWebService
                 {
                     log.Error("Error: " + e.Message + " (" + e.StackTrace + ")");
                     log.Error("Wxception" + e.InnerException);
+                    if (connection != null)
+                    {
+                        connection.Dispose();
+                    }
                 }
                 return returnString;
             }

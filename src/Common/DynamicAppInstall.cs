@@ -68,13 +68,15 @@ namespace MiniWebService.Common
             }
             
             //Iterate though each collection
-            foreach (IResultObject rsltOBJ in connection.QueryProcessor.ExecuteQuery(strWQLFilter))
+            IResultObject collections = connection.QueryProcessor.ExecuteQuery(strWQLFilter);
+            foreach (IResultObject rsltOBJ in collections)
             {
                 //Write Debug Log
                 log.Debug("Getting Assignments of Collection " + rsltOBJ["CollectionId"].StringValue);
 
                 //Iterate all Application Assignments of this collection
-                foreach (IResultObject appOBJ in connection.QueryProcessor.ExecuteQuery("Select * from SMS_ApplicationAssignment Where TargetCollectionID='" + rsltOBJ["CollectionId"].StringValue + "' " + OfferTypeIDFilter + "and DesiredConfigType='1'"))
+                IResultObject assignments = connection.QueryProcessor.ExecuteQuery("Select * from SMS_ApplicationAssignment Where TargetCollectionID='" + rsltOBJ["CollectionId"].StringValue + "' " + OfferTypeIDFilter + "and DesiredConfigType='1'");
+                foreach (IResultObject appOBJ in assignments)
                 {
                     //Write Debug Log
                     log.Debug("Found Assignment of Collection " + appOBJ["ApplicationName"].StringValue);
@@ -90,11 +92,13 @@ namespace MiniWebService.Common
                     appOBJ.Dispose();
 
                 }
+                assignments.Dispose();
 
                 // The collection row is disposed only after all of its assignments have been
                 // processed.
                 rsltOBJ.Dispose();
             }
+            collections.Dispose();
 
             // The list is not de-duplicated. An application deployed to several matching
             // collections appears once per assignment.
@@ -117,13 +121,15 @@ namespace MiniWebService.Common
             List<string> AppNames = new List<string>();
 
             //Iterate though each collection
-            foreach (IResultObject rsltOBJ in connection.QueryProcessor.ExecuteQuery("Select CollectionID from SMS_FullCollectionMembership Where ResourceID='" + ResourceID + "'"))
+            IResultObject collections = connection.QueryProcessor.ExecuteQuery("Select CollectionID from SMS_FullCollectionMembership Where ResourceID='" + ResourceID + "'");
+            foreach (IResultObject rsltOBJ in collections)
             {
                 //Write Debug Log
                 log.Debug("Getting Assignments of Collection " + rsltOBJ["CollectionId"].StringValue);
 
                 //Iterate all Application Assignments of this collection
-                foreach (IResultObject appOBJ in connection.QueryProcessor.ExecuteQuery("Select * from SMS_ApplicationAssignment Where TargetCollectionID='" + rsltOBJ["CollectionId"].StringValue + "' " + OfferTypeIDFilter + "and DesiredConfigType='1'"))
+                IResultObject assignments = connection.QueryProcessor.ExecuteQuery("Select * from SMS_ApplicationAssignment Where TargetCollectionID='" + rsltOBJ["CollectionId"].StringValue + "' " + OfferTypeIDFilter + "and DesiredConfigType='1'");
+                foreach (IResultObject appOBJ in assignments)
                 {
                     //Write Debug Log
                     log.Debug("Found Assignment of Collection " + appOBJ["ApplicationName"].StringValue);
@@ -142,10 +148,12 @@ namespace MiniWebService.Common
                     appOBJ.Dispose();
 
                 }
+                assignments.Dispose();
 
                 // The collection row stays alive while its inner assignment query runs.
                 rsltOBJ.Dispose();
             }
+            collections.Dispose();
 
             // Empty when the device is in no collection with matching auto-install assignments.
             return AppNames;
@@ -180,6 +188,7 @@ namespace MiniWebService.Common
                 // Disposed after its name has been copied into the list.
                 user.Dispose();
             }
+            Users.Dispose();
 
             //return Users
             return UsersList;
@@ -214,6 +223,7 @@ namespace MiniWebService.Common
                 // included.
                 user.Dispose();
             }
+            Users.Dispose();
 
             //return Groups
             return GroupsList;
