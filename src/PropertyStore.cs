@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography.X509Certificates;
 using System.Xml;
-using Microsoft.ConfigurationManagement.ManagementProvider;
 
 namespace MiniWebService
 {

@@ -1,9 +1,6 @@
 using System;
 using System.IO;
-using System.Linq;
-using System.Security.Cryptography.X509Certificates;
 using System.Xml;
-using Microsoft.ConfigurationManagement.ManagementProvider;
 
 namespace MiniWebService
 {
