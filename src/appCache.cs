@@ -36,8 +36,8 @@ namespace MiniWebService
             XmlNode docNode = xmlDoc.CreateXmlDeclaration("1.0", "Unicode", "yes");
             xmlDoc.AppendChild(docNode);
 
-            XmlElement partitionNode = xmlDoc.CreateElement("apps");
-            xmlDoc.AppendChild(partitionNode);
+            XmlElement appsNode = xmlDoc.CreateElement("apps");
+            xmlDoc.AppendChild(appsNode);
 
             return xmlDoc;
         }
@@ -97,8 +97,8 @@ namespace MiniWebService
                 TSAllowedAttribute.Value = AllowedInTS.ToString();
                 newNode.Attributes.Append(TSAllowedAttribute);
 
-                XmlElement appNode = (XmlElement)doc.SelectSingleNode("/apps");
-                appNode.AppendChild(newNode);
+                XmlElement appsNode = (XmlElement)doc.SelectSingleNode("/apps");
+                appsNode.AppendChild(newNode);
                 saveCache(doc);
             }
         }
