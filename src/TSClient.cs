@@ -126,9 +126,7 @@ namespace MiniWebService
                 log.Debug("Start User Part");
                 List<String> primaryUsers = DynamicAppInstall.GetPrimaryUsersList(DeviceName, connection);
                 
-                foreach(String userDN in primaryUsers){
-                    String userName = userDN;
-                    
+                foreach(String userName in primaryUsers){
                     List<String> userApps = DynamicAppInstall.GetAppNamesListForUser(userName, offerTypeFilter, connection);
                     if(userApps != null && userApps.Count > 0){
                         applications.AddRange(userApps);
@@ -262,7 +260,7 @@ namespace MiniWebService
 
         private WqlConnectionManager Connect()
         {
-            return Connect(Properties.Settings.Default.SccmServer.ToString(), Properties.Settings.Default.SccmUserName.ToString(), Properties.Settings.Default.SccmPassword.ToString());
+            return Connect(Properties.Settings.Default.SccmServer, Properties.Settings.Default.SccmUserName, Properties.Settings.Default.SccmPassword);
         }
 
         private WqlConnectionManager Connect(String serverName, String userName, String userPassword)
